@@ -17,8 +17,8 @@ namespace ServerSmProForword {
             HED hS = JsonConvert.DeserializeObject<HED>(File.ReadAllText("work.ini"));
             // ToFileTime gives 100-nanosecond ticks, so each start gets a new file name under
             // LogPath. FileShare.ReadWrite lets the log be opened elsewhere while the server holds
-            // it.
-            FileStream frr = new FileStream(hS.LogPath + "/" + DateTime.Now.ToFileTime().ToString() + ".log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            // it. A buffer of 1 puts each line on disk at once, before Environment.Exit.
+            FileStream frr = new FileStream(hS.LogPath + "/" + DateTime.Now.ToFileTime().ToString() + ".log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
             Console.WriteLine("Builing Server... [" + hS.IPAdress + "] - " + hS.Port.ToString());
             NewConsoleNetSr NewNet = new NewConsoleNetSr();
             NewNet.ServerBindAbout.ServerCAI = hS.CAIConnent;
