@@ -12,11 +12,12 @@ using Xunit;
 public sealed class ServerTests : IDisposable {
     const string Key = "test-key";
     readonly string dir = Directory.CreateTempSubdirectory().FullName;
+    readonly int port = FreePort();
     readonly StringBuilder output = new StringBuilder();
     readonly Process server;
 
     public ServerTests() {
-        File.WriteAllText(Path.Combine(dir, "work.ini"), "{\"IPAdress\":\"127.0.0.1\",\"Port\":" + FreePort() + ",\"CAIConnent\":\"" + Key + "\",\"LogPath\":\".\",\"SendSleep\":10}");
+        File.WriteAllText(Path.Combine(dir, "work.ini"), "{\"IPAdress\":\"127.0.0.1\",\"Port\":" + port + ",\"CAIConnent\":\"" + Key + "\",\"LogPath\":\".\",\"SendSleep\":10}");
         ProcessStartInfo start = new ProcessStartInfo("dotnet", typeof(ServerSmProForword.HED).Assembly.Location) {
             WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true
         };
@@ -52,7 +53,7 @@ public sealed class ServerTests : IDisposable {
         }
     }
     Peer Client(string lines) {
-        Peer client = new Peer(int.Parse(Output.Split("] - ")[1].Split('\n')[0]));
+        Peer client = new Peer(port);
         client.Send(lines);
         return client;
     }
@@ -73,14 +74,14 @@ public sealed class ServerTests : IDisposable {
 
     [Fact]
     public void ForwordsEachUserThroughItsOwnPassbyConnection() {
-        int port = FreePort();
-        using Peer client = Client(Key + "\n" + port + "\n");
+        int remote = FreePort();
+        using Peer client = Client(Key + "\n" + remote + "\n");
         string[] answer = client.Line().Split(' ');
-        Assert.Equal(port.ToString(), answer[0]);
+        Assert.Equal(remote.ToString(), answer[0]);
         int passby = int.Parse(answer[1]);
         Peer[] users = new Peer[2], links = new Peer[2];
         for (int i = 0; i < 2; i++) {
-            users[i] = new Peer(port);
+            users[i] = new Peer(remote);
             Assert.Equal("127.0.0.1:" + users[i].Port, client.Line());
             links[i] = new Peer(passby);
         }
@@ -92,7 +93,7 @@ public sealed class ServerTests : IDisposable {
         }
         users[0].Dispose();
         Assert.Null(links[0].Line());
-        Until(() => Log.Contains("Forword Remote Port " + port + " Passby Port " + passby) && Log.Split("Socket Connent").Length == 3);
+        Until(() => Log.Contains("Forword Remote Port " + remote + " Passby Port " + passby) && Log.Split("Socket Connent").Length == 3);
     }
 
     [Fact]
@@ -100,13 +101,13 @@ public sealed class ServerTests : IDisposable {
         using Peer bad = Client(Key + "\nabc\n");
         Assert.Null(bad.Line());
         Until(() => Log.Contains(":" + bad.Port + " : Exception : System.FormatException"));
-        int port = FreePort();
-        Peer first = Client(Key + "\n" + port + "\n");
-        Assert.StartsWith(port + " ", first.Line());
+        int remote = FreePort();
+        Peer first = Client(Key + "\n" + remote + "\n");
+        Assert.StartsWith(remote + " ", first.Line());
         first.Dispose();
         Until(() => Log.Contains(":" + first.Port + " : Exception : System.IO.EndOfStreamException"));
-        using Peer again = Client(Key + "\n" + port + "\n");
-        Assert.StartsWith(port + " ", again.Line());
+        using Peer again = Client(Key + "\n" + remote + "\n");
+        Assert.StartsWith(remote + " ", again.Line());
     }
 
     sealed class Peer : IDisposable {
