@@ -28,18 +28,13 @@ namespace ServerSmProForword {
             sendSmProForward.SendListSleep = hS.SendSleep;
             // The forwarding layer is bound to NewNet before NewNet starts listening.
             sendSmProForward.Blind();
-            NewNet.StartConnentAnys();
-            Console.WriteLine("Server Has Built");
-            Console.WriteLine("CAI : " + hS.CAIConnent);
-            Console.WriteLine("=== Log Print ===");
             // This flag is shared by all the logging handlers below through their closures.
             bool write = false;
-            // Each handler calls this before writing to the log file. It checks the shared flag
-            // once a second and then sets it, so log writes normally take turns on the one
-            // FileStream.
+            // Each handler calls this before writing to the log file. It sets the shared flag and
+            // tries again once a second while it was already set, so log writes take turns on the
+            // one FileStream.
             void WaitWrite() {
-                while (write) Thread.Sleep(1000);
-                write = true;
+                while (Interlocked.Exchange(ref write, true)) Thread.Sleep(1000);
             }
             void OnNewSender(object sender, ObjectEvent e) {
                 // Logging runs on a thread-pool task, so the code raising the event does not wait
@@ -47,28 +42,27 @@ namespace ServerSmProForword {
                 Task.Run(() => {
                     ServerSenderAdd add = (ServerSenderAdd)(object)e;
                     try {
-                        Console.WriteLine(DateTime.Now.ToString() + " : " + add.Sender.RemoteEndPoint.ToString() + " : Bind This SmProForword");
                         WaitWrite();
+                        Console.WriteLine(DateTime.Now.ToString() + " : " + add.Sender.RemoteEndPoint.ToString() + " : Bind This SmProForword");
                         // On .NET Framework, Encoding.Default is the system ANSI code page, so log
                         // bytes depend on the machine's locale.
                         byte[] by1 = Encoding.Default.GetBytes(DateTime.Now.ToString() + " : " + add.Sender.RemoteEndPoint.ToString() + " : Bind This SmProForword" + "\n");
                         frr.Write(by1, 0, by1.Length);
                     } catch { }
-                    // The flag is cleared even if the write threw, so later handlers are not left
-                    // waiting for it.
+                    // The flag is taken first in the try, so it is cleared by its holder even if
+                    // the write threw, and later handlers are not left waiting for it.
                     write = false;
                     return Task.CompletedTask;
                 });
             }
-            // Handlers are attached after listening has already started, so events raised before
-            // this point are not logged.
+            // Handlers are attached before listening starts below, so every event is logged.
             NewNet.NewSender += OnNewSender;
             void OnException(object sender, ObjectEvent e) {
                 Task.Run(() => {
                     NetWorkException exr = (NetWorkException)(object)e;
                     try {
-                        Console.WriteLine(DateTime.Now.ToString() + " : " + exr.Exception.ToString());
                         WaitWrite();
+                        Console.WriteLine(DateTime.Now.ToString() + " : " + exr.Exception.ToString());
                         byte[] by1 = Encoding.Default.GetBytes(DateTime.Now.ToString() + " : " + exr.Exception.ToString() + "\n");
                         frr.Write(by1, 0, by1.Length);
                     } catch { }
@@ -81,8 +75,8 @@ namespace ServerSmProForword {
                 Task.Run(() => {
                     EventSmProForwordSocketStatus fi = (EventSmProForwordSocketStatus)(object)e;
                     try {
-                        Console.WriteLine(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Forword Remote Port " + fi.RemotePort.ToString() + " Passby Port " + fi.PassbyPort.ToString());
                         WaitWrite();
+                        Console.WriteLine(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Forword Remote Port " + fi.RemotePort.ToString() + " Passby Port " + fi.PassbyPort.ToString());
                         byte[] by1 = Encoding.Default.GetBytes(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Forword Remote Port " + fi.RemotePort.ToString() + " Passby Port " + fi.PassbyPort.ToString() + "\n");
                         frr.Write(by1, 0, by1.Length);
                     } catch (Exception ex) {
@@ -97,8 +91,8 @@ namespace ServerSmProForword {
                 Task.Run(() => {
                     EventSmProForwordException fi = (EventSmProForwordException)(object)e;
                     try {
-                        Console.WriteLine(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Exception : " + fi.Exception.ToString());
                         WaitWrite();
+                        Console.WriteLine(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Exception : " + fi.Exception.ToString());
                         byte[] by1 = Encoding.Default.GetBytes(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Exception : " + fi.Exception.ToString() + "\n");
                         frr.Write(by1, 0, by1.Length);
                     } catch (Exception ex) {
@@ -113,8 +107,8 @@ namespace ServerSmProForword {
                 Task.Run(() => {
                     EventSmProForwordUserSocketBind fi = (EventSmProForwordUserSocketBind)(object)e;
                     try {
-                        Console.WriteLine(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Socket Connent " + fi.SocketUser.RemoteEndPoint.ToString() + " : Forword Remote Port " + fi.RemotePort.ToString() + " Passby Port " + fi.PassbyPort.ToString());
                         WaitWrite();
+                        Console.WriteLine(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Socket Connent " + fi.SocketUser.RemoteEndPoint.ToString() + " : Forword Remote Port " + fi.RemotePort.ToString() + " Passby Port " + fi.PassbyPort.ToString());
                         // The extra newline leaves a blank line after each user connection entry.
                         byte[] by1 = Encoding.Default.GetBytes(DateTime.Now.ToString() + " : " + fi.Sender.RemoteEndPoint.ToString() + " : Socket Connent " + fi.SocketUser.RemoteEndPoint.ToString() + " : Forword Remote Port " + fi.RemotePort.ToString() + " Passby Port " + fi.PassbyPort.ToString() + "\n\n");
                         frr.Write(by1, 0, by1.Length);
@@ -126,9 +120,15 @@ namespace ServerSmProForword {
                 });
             }
             sendSmProForward.ForwordRemoteUserConnent += OnRemoteUserConnent;
+            NewNet.StartConnentAnys();
+            Console.WriteLine("Server Has Built");
+            Console.WriteLine("CAI : " + hS.CAIConnent);
+            Console.WriteLine("=== Log Print ===");
             while (true) {
                 // ToLower makes "quit" and "exit" case-insensitive. Any other input is ignored.
-                string comd = Console.ReadLine().ToLower();
+                string comd = Console.ReadLine()?.ToLower();
+                // With input at its end (closed or redirected), the server keeps forwarding.
+                if (comd == null) Thread.Sleep(Timeout.Infinite);
                 if (comd == "quit" || comd == "exit") {
                     Console.WriteLine("Goodbye 21");
                     // This is the only way out of the loop. The process ends here without the log

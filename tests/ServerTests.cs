@@ -74,6 +74,8 @@ public sealed class ServerTests : IDisposable {
 
     [Fact]
     public void ForwordsEachUserThroughItsOwnPassbyConnection() {
+        // With its input at an end, the server goes on forwarding.
+        server.StandardInput.Close();
         int remote = FreePort();
         using Peer client = Client(Key + "\n" + remote + "\n");
         string[] answer = client.Line().Split(' ');
