@@ -22,8 +22,7 @@ namespace ServerSmProForword {
             Console.WriteLine("Builing Server... [" + hS.IPAdress + "] - " + hS.Port.ToString());
             NewConsoleNetSr NewNet = new NewConsoleNetSr();
             NewNet.ServerBindAbout.ServerCAI = hS.CAIConnent;
-            IPEndPoint iPEnd = new IPEndPoint(IPAddress.Parse(hS.IPAdress), hS.Port);
-            NewNet.IPBlind = iPEnd;
+            NewNet.IPBlind = new IPEndPoint(IPAddress.Parse(hS.IPAdress), hS.Port);
             SendSmProForwordServer sendSmProForward = new SendSmProForwordServer(NewNet);
             sendSmProForward.SendListSleep = hS.SendSleep;
             // The forwarding layer is bound to NewNet before NewNet starts listening.
